@@ -15,8 +15,10 @@ namespace AldeDor.Domain
         public delegate void StateChanged(checkStates state);
 
         public enum checkStates { NOTHING, CONNECT, LOGIN, LOGIN_FAILED, PARSE_MARKS, DISCONNECT };
-        private const string LOGIN_PAGE = "https://qis2.hs-karlsruhe.de/qisserver/rds?state=user&type=0&topitem=&breadCrumbSource=portal&topitem=functions";
-        private const string LOGOUT_PAGE = "https://qis2.hs-karlsruhe.de/qisserver/rds?state=user&type=4&category=auth.logout&menuid=logout&breadcrumb=Logout&breadCrumbSource=loggedin";
+        // The portal's scheme and host come from the environment variable QIS_SERVER.
+        private static readonly string QIS_SERVER = Environment.GetEnvironmentVariable("QIS_SERVER") ?? "https://qis2.hs-karlsruhe.de";
+        private static readonly string LOGIN_PAGE = QIS_SERVER + "/qisserver/rds?state=user&type=0&topitem=&breadCrumbSource=portal&topitem=functions";
+        private static readonly string LOGOUT_PAGE = QIS_SERVER + "/qisserver/rds?state=user&type=4&category=auth.logout&menuid=logout&breadcrumb=Logout&breadCrumbSource=loggedin";
 
         private CheckCompleted completed;
         private StateChanged statech;
