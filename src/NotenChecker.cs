@@ -185,7 +185,7 @@ namespace AldeDor.Domain
                     DateTime pruefungsdatum = GetExamDate(datum);
                     // Only the text before the first space is kept as the grade, e.g. "1,7 (gut)"
                     // becomes "1,7".
-                    string note = mcRecords[i + 4].Value.Split(' ')[0].Trim();
+                    string note = mcRecords[i + 4].Value.Trim().Split(' ')[0].Trim();
                     bool status = mcRecords[i + 5].Value.Trim() == "bestanden";
                     string vermerk = mcRecords[i + 6].Value.Trim();
                     string versuchtext = mcRecords[i + 7].Value.Trim();

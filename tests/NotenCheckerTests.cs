@@ -74,7 +74,7 @@ namespace NotenChecker.Tests
         {
             var result = Check("geheim",
                 "2100;Datenbanken;SS 2025;03.07.2025;1,3 (sehr gut);bestanden;;1",
-                "2200;Statistik;WS 2025/26;;4,0 (ausreichend);bestanden;AN;2",
+                "2200;Statistik;WS 2025/26;; 4,0 (ausreichend);bestanden;AN;2",
                 "2300;Physik;SS 2025;28.07.2025;5,0 (nicht ausreichend);nicht bestanden;PV;3");
             XElement[] notes = XDocument.Parse(result.Item1).Root.Elements(nsp + "note").ToArray();
             Func<XElement, string> fields = note => string.Join("|", new[] { (string)note.Attribute("PrNr"), (string)note.Attribute("Status") }
