@@ -82,14 +82,14 @@ namespace AldeDor.Domain
         {
             try
             {
-                HtmlElementCollection bodies = bodyEl.GetElementsByTagName("input");
+                HtmlElementCollection inputs = bodyEl.GetElementsByTagName("input");
                 // The form is located by position: the first three inputs are assumed to be user,
                 // password and submit.
-                if (bodies.Count >= 3)
+                if (inputs.Count >= 3)
                 {
-                    HtmlElement input_el_uid = bodies[0];
-                    HtmlElement input_el_pwd = bodies[1];
-                    HtmlElement input_el_submit = bodies[2];
+                    HtmlElement input_el_uid = inputs[0];
+                    HtmlElement input_el_pwd = inputs[1];
+                    HtmlElement input_el_submit = inputs[2];
 
                     input_el_uid.SetAttribute("value", this.user);
                     input_el_pwd.SetAttribute("value", this.pass);
