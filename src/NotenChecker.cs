@@ -231,7 +231,7 @@ namespace AldeDor.Domain
 
         private void DocumentLoadedCompletly()
         {
-            HtmlElement body = webBr.Document.Body.Document.Body;
+            HtmlElement body = webBr.Document.Body;
 
             switch (currentState)
             {
