@@ -173,9 +173,9 @@ namespace AldeDor.Domain
                 MatchCollection mcRecords = Regex.Matches(bodyEl.InnerHtml, @"(?<=<TD class=tabelle1_.*>)(.*)(?=</TD>)");
 
                 // Each table row yields eight tabelle1_ cells in fixed order (number, title, term,
-                // date, grade, status, note, attempt), so the step is 2 * 4 = 8. A trailing
+                // date, grade, status, note, attempt), so the step is 8. A trailing
                 // partial row throws on the index access and ends in the generic parse error.
-                for (int i = 0; i < mcRecords.Count; i += 2 * 4)
+                for (int i = 0; i < mcRecords.Count; i += 8)
                 {
                     string pruefungsnummer = mcRecords[i].Value.Trim();
                     string pruefungstext = mcRecords[i + 1].Value.Trim();
