@@ -342,8 +342,7 @@ namespace AldeDor.Domain
                 writer.WriteEndElement();
                 this.writer.Flush();
                 this.writer.Close();
-                string ret = Encoding.UTF8.GetString(memStream.ToArray());
-                return ret;
+                return Encoding.UTF8.GetString(memStream.ToArray());
             }
         }
 
